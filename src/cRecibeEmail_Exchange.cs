@@ -44,15 +44,16 @@ namespace RecibeEmail_Exchange
                 //https://github.com/OfficeDev/Exchange-Samples/blob/main/ews/ExchOAuthAccess/ExchOAuthAccess/Program.cs
                 //https://github.com/OfficeDev/Exchange-Samples/blob/main/ews/Impersonation/Program.cs
 
-                var clientSecret = "<client-secret>";                                            // Value
-                var tenantId = "<tenant-id>";                                                // Directory (tenant) ID
-                var clientId = "<client-id>";                                                // Application (client) ID
+                var clientSecret = Environment.GetEnvironmentVariable("EXCHANGE_CLIENT_SECRET");   // Value
+                var tenantId = Environment.GetEnvironmentVariable("EXCHANGE_TENANT_ID");           // Directory (tenant) ID
+                var clientId = Environment.GetEnvironmentVariable("EXCHANGE_CLIENT_ID");           // Application (client) ID
+                var authorityHost = Environment.GetEnvironmentVariable("EXCHANGE_AUTHORITY_HOST") ?? "https://login.microsoftonline.com/";
 
                 //Generado Token para acceso
 
                 var app = ConfidentialClientApplicationBuilder.Create(clientId)
                           .WithClientSecret(clientSecret)
-                          .WithTenantId(tenantId)
+                          .WithAuthority(authorityHost, tenantId)
                           .Build();
 
                 string[] scopes = { "https://outlook.office365.com/.default" };
