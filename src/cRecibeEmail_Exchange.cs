@@ -70,9 +70,9 @@ namespace RecibeEmail_Exchange
 
                 exchange.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.PrincipalName, user);
                 sError += "user: " + user + "\n";
-                // X-AnchorMailbox routes the request to the impersonated mailbox's server; each
-                // call to Connect adds the header again to the same instance.
-                exchange.HttpHeaders.Add("X-AnchorMailbox", user);
+                // X-AnchorMailbox routes the request to the impersonated mailbox's server; it is set
+                // by key, so a later call to Connect on the same instance replaces it.
+                exchange.HttpHeaders["X-AnchorMailbox"] = user;
 
                 // exchange was assigned before the try block, so this check only passes here; any
                 // exception in the block leaves bConected false and iRS -1.

@@ -54,6 +54,10 @@ namespace RecibeEmail_Exchange.Tests
             Assert.Equal(0, correo.iRS);
             Assert.Contains("URL: " + Url, correo.sError);
             Assert.Contains("user: " + User, correo.sError);
+
+            await correo.Connect(User, "", Url);
+            Assert.True(correo.bConected, correo.sError);
+            Assert.Equal(0, correo.iRS);
         }
 
         [Fact]
