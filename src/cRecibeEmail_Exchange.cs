@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Identity.Client;
@@ -134,12 +135,12 @@ namespace RecibeEmail_Exchange
                     // full sender details.
                     EmailMessage message = EmailMessage.Bind(exchange, item.Id);
 
-                    String msg = message.DateTimeReceived.ToString() + " - " + message.From.Name.ToString() + "(" + message.From.Address.ToString() + ") " + message.Subject + ", " + (message.HasAttachments ? "Yes" : "No") + "," + message.Id.ToString();
+                    String msg = message.DateTimeReceived.ToString() + " - " + message.From?.Name + "(" + message.From?.Address + ") " + message.Subject + ", " + (message.HasAttachments ? "Yes" : "No") + "," + message.Id.ToString();
                     sError += msg + "\n";
 
-                    // Plain substring match on the whole list string, so an address that appears
-                    // inside a longer listed address is also treated as ignored.
-                    if (tsRemitentesIgnorar.Contains(message.From.Address.ToString()))
+                    // The list is split on commas, semicolons and white space, and the sender must
+                    // match a whole entry. A message without a sender, such as a draft, is not ignored.
+                    if (tsRemitentesIgnorar.Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Contains(message.From?.Address))
                     {
                         message.Delete(DeleteMode.MoveToDeletedItems);
                         continue;
@@ -153,7 +154,7 @@ namespace RecibeEmail_Exchange
                             {
                                 FileAttachment fileAttachment = attachment as FileAttachment;
 
-                                string tsFileName = tsBasePath + DateTime.Now.ToString("yyyyMMddHHmmssffff") + ";" + NombreArchivoValido(message.From.Address.ToString()) + @"\" + NombreArchivoValido(fileAttachment.Name);
+                                string tsFileName = tsBasePath + DateTime.Now.ToString("yyyyMMddHHmmssffff") + ";" + NombreArchivoValido(message.From?.Address) + @"\" + NombreArchivoValido(fileAttachment.Name);
                                 sError += "Comienza a descargar adjuntos" + tsFileName + " \n";
                                 sError += "Path.GetExtension: " + Path.GetExtension(tsFileName).Replace(".", "").ToUpper() + "\n";
                                 // The extension is uppercased without its dot, for example "pdf"
@@ -184,9 +185,8 @@ namespace RecibeEmail_Exchange
 
 
             }
-            // Also returns true when not connected; callers must check bConected or sError to tell
-            // the cases apart.
-            return true;
+            // Returns false when not connected, as nothing was downloaded.
+            return bConected;
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace RecibeEmail_Exchange
 
         public int CountEmails()
         {
-            if (exchange != null)
+            if (exchange != null && bConected)
             {
                 // Counts at most 100 items, so any larger inbox reports 100.
                 return exchange.FindItems(WellKnownFolderName.Inbox, new ItemView(100)).Items.Count;

@@ -72,6 +72,7 @@ namespace RecibeEmail_Exchange.Tests
                 Assert.False(correo.bConected);
                 Assert.Equal(-1, correo.iRS);
                 Assert.Contains("clientSecret", correo.sError);
+                Assert.Equal(0, correo.CountEmails());
             }
             finally
             {
@@ -101,11 +102,14 @@ namespace RecibeEmail_Exchange.Tests
             adjunto.From.Add(new MailboxAddress("Otro", "otro@empresa.com"));
             var stream = new MemoryStream();
             adjunto.WriteTo(stream);
+            var borrador = Mensaje("", ("borrador.pdf", factura));
+            borrador.From.Clear();
             Buzon(
                 Mensaje("spam@publicidad.com", ("ignorado.pdf", factura)),
                 Mensaje("proveedor@empresa.com", ("factura.pdf", factura), ("programa.exe", factura), ("reenviado.eml", stream.ToArray())),
                 Mensaje("cliente@empresa.com"),
-                Mensaje("otro@empresa.com", ("../fuera.pdf", factura)));
+                Mensaje("otro@empresa.com", ("../fuera.pdf", factura)),
+                borrador);
             string tsBasePath = Path.Combine(tsRoot, "adjuntos") + "/";
             var correo = await Conectado();
 
@@ -114,9 +118,10 @@ namespace RecibeEmail_Exchange.Tests
             string[] saved = Directory.GetFiles(tsBasePath, "*", SearchOption.AllDirectories);
             Assert.Equal(factura, File.ReadAllBytes(saved.Single(f => f.EndsWith("factura.pdf"))));
             Assert.Single(saved, f => f.EndsWith("fuera.pdf"));
+            Assert.Single(saved, f => f.EndsWith("borrador.pdf"));
             Assert.DoesNotContain(saved, f => f.EndsWith(".exe") || f.EndsWith("ignorado.pdf"));
             Assert.Empty(Directory.GetFiles(Inbox));
-            Assert.Equal(4, Directory.GetFiles(Path.Combine(tsRoot, User, "DeletedItems")).Length);
+            Assert.Equal(5, Directory.GetFiles(Path.Combine(tsRoot, User, "DeletedItems")).Length);
         }
 
         [Fact]
@@ -124,7 +129,7 @@ namespace RecibeEmail_Exchange.Tests
         {
             Buzon(Mensaje("proveedor@empresa.com", ("factura.pdf", new byte[] { 1 })));
 
-            Assert.True(new cRecibeEmail_Exchange().DescargaEmails(tsRoot + "/", "PDF", ""));
+            Assert.False(new cRecibeEmail_Exchange().DescargaEmails(tsRoot + "/", "PDF", ""));
             Assert.Single(Directory.GetFiles(Inbox));
         }
     }

@@ -111,12 +111,12 @@ namespace Microsoft.Exchange.WebServices.Data
         public static EmailMessage Bind(ExchangeService service, ItemId id)
         {
             MimeMessage mime = MimeMessage.Load(id.Path);
-            MailboxAddress from = mime.From.Mailboxes.First();
+            MailboxAddress from = mime.From.Mailboxes.FirstOrDefault();
             EmailMessage message = new EmailMessage
             {
                 Id = id,
                 DateTimeReceived = mime.Date.LocalDateTime,
-                From = new EmailAddress { Name = from.Name, Address = from.Address },
+                From = from == null ? null : new EmailAddress { Name = from.Name, Address = from.Address },
                 Subject = mime.Subject
             };
             foreach (MimeEntity entity in mime.Attachments)
